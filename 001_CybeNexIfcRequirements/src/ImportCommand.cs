@@ -298,6 +298,7 @@ public sealed class ImportCommand : IExternalCommand
             row.ExpectedType = ExpectedType(change);
             row.ElementDisplay = ElementDisplay(target, change.elementName);
             row.ReviewElement = target;
+            row.ReviewParameter = parameter;
             row.Diagnostic = Describe(row);
             rows.Add(row);
         }

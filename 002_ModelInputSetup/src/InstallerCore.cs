@@ -16,7 +16,7 @@ public sealed class PackageFile{public string name{get;set;}public string sha256
 public sealed class PackageInfo{public string product{get;set;}public int year{get;set;}public string version{get;set;}public List<PackageFile> files{get;set;}}
 public sealed class Receipt{public string product{get;set;}public int year{get;set;}public string version{get;set;}public string manifestPath{get;set;}public string manifestSha256{get;set;}public string payload{get;set;}public string dllSha256{get;set;}public List<PackageFile> files{get;set;}}
 public sealed class InstallerCore{
- static readonly string[] ids={"BBAF6833-936E-46FB-B36B-D5B05FD5E411","D88D3603-0ED4-49F5-8201-0E620719F42D","3DA0060F-57CA-4F02-B024-CE496184411F"};
+ internal static readonly string[] ids={"BBAF6833-936E-46FB-B36B-D5B05FD5E411","D88D3603-0ED4-49F5-8201-0E620719F42D","3DA0060F-57CA-4F02-B024-CE496184411F"};
  readonly string packageRoot,userRoot,productRoot,manifestPath,receiptPath,history;readonly int year;readonly List<string> registrationDirectories;
  readonly JavaScriptSerializer json=new JavaScriptSerializer();
  public InstallerCore(string packageRoot,string userRoot,int year,string commonDataRoot=null){if(year<2024||year>2027)throw new InvalidDataException("Choose Revit 2024, 2025, 2026 or 2027.");
