@@ -67,7 +67,7 @@ public class LocalizationTests
     static string Decode(string chain) =>
         string.Concat(Regex.Matches(chain, "\"((?:[^\"\\\\]|\\\\.)*)\"").Cast<Match>().Select(m => Regex.Unescape(m.Groups[1].Value)));
 
-    static string RepoRoot()
+    internal static string RepoRoot()
     {
         // xunit may shadow-copy the test assembly, so start from the code base, not Location.
         var dir = new DirectoryInfo(Path.GetDirectoryName(new Uri(typeof(LocalizationTests).Assembly.CodeBase).LocalPath));

@@ -15,8 +15,6 @@ namespace ModelInput.Tests;
 /// </summary>
 public class RevitSideTests
 {
-    static readonly string Wall = "0000000000000000000000000001";
-
     internal static string Guid(int n) => ReturnPacket.CompressGuid(new Guid("00000000-0000-0000-0000-" + n.ToString("D12")));
 
     static string Element(int id, string category, string fireRating, string extra = "") =>
@@ -122,5 +120,111 @@ public class RevitSideTests
         Assert.Equal((-3.5, -3.5, 13.5, 4.5), (box.Min.X, box.Min.Y, box.Max.X, box.Max.Y));
         Assert.Equal(new[] { new ElementId(10) }, uidoc.Selection.GetElementIds());
         Assert.False(doc.IsModifiable);
+    }
+
+    static T Find<T>(WinForms.Form form, string name) where T : WinForms.Control => (T)form.Controls.Find(name, true).Single();
+
+    [Fact]
+    public void Mapping_screen_matches_by_name_leaves_an_ambiguous_name_unmapped_and_its_mapping_file_loads_back()
+    {
+        var doc = Open("", Element(10, "OST_Walls", "EI30"));
+        var packet = new ReturnPacket { changes = new List<Change> { Text(10, "FireRating", "EI30", "EI60"), Text(10, "Comment", "x", "y") } };
+        var choices = doc.GetElement(new ElementId(10)).Parameters.Cast<Parameter>().Select(p => new ParameterChoice(p)).ToList();
+        var mappings = new Dictionary<string, long>();
+        using var form = ImportDialogs.BuildMappingForm(packet, choices, mappings);
+        form.Show();
+        var grid = Find<WinForms.DataGridView>(form, "MappingGrid");
+        Assert.Equal(100L, grid.Rows[0].Cells[1].Value);
+        Assert.Equal(System.Drawing.Color.FromArgb(220, 243, 227), grid.Rows[0].Cells[1].Style.BackColor);
+        Assert.False(string.IsNullOrEmpty(grid.Rows[0].Cells[1].ToolTipText));
+        // "Comment" and "COMMENT" both fit the field's name.
+        Assert.Equal(long.MinValue, grid.Rows[1].Cells[1].Value);
+        var next = Find<WinForms.Button>(form, "MappingNext");
+        Assert.True(next.Enabled);
+        next.PerformClick();
+        Assert.Equal(new Dictionary<string, long> { [packet.changes[0].FieldKey] = 100 }, mappings);
+
+        var file = MappingContract.Parse(MappingContract.Serialize(MappingContract.FromSelections(packet, mappings, choices, "/tmp/original.ifc")));
+        Assert.Equal(mappings, MappingContract.ToSelections(packet, file, choices));
+        file.fields[0].dataType = "IFCTEXT";
+        Assert.Throws<InvalidDataException>(() => MappingContract.ToSelections(packet, file, choices));
+    }
+
+    [Fact]
+    public void Preview_filter_and_search_hide_rows_with_the_counts_and_locked_rows_stay_unticked()
+    {
+        var doc = Open("", Element(10, "OST_Walls", "EI30"), Element(13, "OST_Walls", "EI45"), Element(16, "OST_Walls", "EI60"));
+        var packet = new ReturnPacket { changes = new List<Change> { Text(10, "FireRating", "EI30", "EI60"), Text(13, "FireRating", "EI30", "EI60"), Text(16, "FireRating", "EI30", "EI60"), Text(99, "FireRating", "EI30", "EI60") } };
+        var rows = Rows(doc, packet, Map(("FireRating", 100)));
+        rows[2].Apply = true;
+        using var form = new PreviewForm(rows, false, r => { }, null, r => null);
+        form.Show();
+        var grid = Find<WinForms.DataGridView>(form, "ReviewGrid");
+        var summary = Find<WinForms.Label>(form, "ReviewSummary");
+        Find<WinForms.ComboBox>(form, "ReviewFilter").SelectedIndex = 2;
+        Assert.Equal(new[] { false, true, false, false }, grid.Rows.Cast<WinForms.DataGridViewRow>().Select(r => r.Visible));
+        Assert.Contains(L.T(" · widoczne: ") + "1 / 4", summary.Text);
+        // The ticked CHANGE row is now outside the filter.
+        Assert.Contains(L.T("Poza filtrem: ") + "1", summary.Text);
+        Find<WinForms.ComboBox>(form, "ReviewFilter").SelectedIndex = 0;
+        Find<WinForms.TextBox>(form, "ReviewSearch").Text = "W16";
+        Assert.Equal(new[] { false, false, true, false }, grid.Rows.Cast<WinForms.DataGridViewRow>().Select(r => r.Visible));
+        Find<WinForms.Button>(form, "ReviewApply").PerformClick();
+        Assert.Equal(new[] { true, false, false, false }, rows.Select(r => r.Apply));
+    }
+
+    [Fact]
+    public void Startup_registers_update_and_compare_and_only_compare_accepts_a_read_only_project()
+    {
+        var app = new UIControlledApplication(new ControlledApplication(LanguageType.Polish));
+        Assert.Equal(Result.Succeeded, new ModelInputApplication().OnStartup(app));
+        var buttons = app.GetRibbonPanels().Single().GetItems().Cast<PushButton>().ToList();
+        Assert.Equal(new[] { "Aktualizuj wymagania", "Porównaj wymagania" }, buttons.Select(b => b.ItemText));
+        IExternalCommand Command(PushButton button) => (IExternalCommand)Activator.CreateInstance(System.Reflection.Assembly.LoadFrom(button.AssemblyName).GetType(button.ClassName));
+
+        var uiapp = new UIApplication(new Application(LanguageType.Polish));
+        uiapp.OpenAndActivateDocument(ModelFile(",\"readOnly\":true", Element(10, "OST_Walls", "EI30")));
+        string message = null;
+        Assert.Equal(Result.Failed, Command(buttons[0]).Execute(new ExternalCommandData(uiapp), ref message, new ElementSet()));
+        Assert.Equal("Otwórz projekt architekta. Aktualizacja wymaga możliwości edycji.", message);
+
+        // Compare goes on to the file dialog; closing it, as a user would, cancels the command.
+        var dialogs = 0;
+        using var timer = new WinForms.Timer { Interval = 300 };
+        timer.Tick += (_, _) => { foreach (var open in WinForms.Application.OpenForms.Cast<WinForms.Form>().ToList()) { dialogs++; open.Close(); } };
+        timer.Start();
+        message = null;
+        Assert.Equal(Result.Cancelled, Command(buttons[1]).Execute(new ExternalCommandData(uiapp), ref message, new ElementSet()));
+        Assert.Equal(1, dialogs);
+    }
+
+    [Fact]
+    public void Api_applies_the_compared_rows_by_their_tokens_dry_run_writes_nothing_and_an_older_token_is_stale()
+    {
+        // The demo's returned IFC proposes two CHANGE rows: W1's fire rating and D1's clear width.
+        var demo = Path.Combine(LocalizationTests.RepoRoot(), "stubs", "demo");
+        var doc = new Application().OpenDocumentFile(Path.Combine(demo, "model.json"));
+        var returned = Path.Combine(demo, "returned.ifc");
+        var mapping = File.ReadAllText(Path.Combine(demo, "mapping.json")).Replace("@DEMO_DIR@", demo.Replace("\\", "\\\\"));
+        string Selection(string compared) => "{\"schemaVersion\":1,\"rows\":[" + string.Join(",", System.Text.Json.JsonDocument.Parse(compared).RootElement.GetProperty("rows").EnumerateArray()
+            .Where(r => r.GetProperty("statusCode").GetString() == "CHANGE").Select(r => "{\"key\":" + System.Text.Json.JsonSerializer.Serialize(r.GetProperty("key").GetString()) + ",\"token\":\"" + r.GetProperty("token").GetString() + "\"}")) + "]}";
+        System.Text.Json.JsonElement Apply(string selection, bool dryRun) => System.Text.Json.JsonDocument.Parse(ModelInputApi.ApplyJson(doc, returned, mapping, selection, dryRun)).RootElement;
+        var fire = Param(doc, 1001, 900001);
+
+        var first = Selection(ModelInputApi.CompareJson(doc, returned, mapping));
+        var dry = Apply(first, true);
+        Assert.Equal((true, 2, 0), (dry.GetProperty("ok").GetBoolean(), dry.GetProperty("wouldWrite").GetInt32(), dry.GetProperty("written").GetInt32()));
+        Assert.Equal("EI 30", fire.AsString());
+
+        using (var t = new Transaction(doc, "edit")) { t.Start(); Param(doc, 1101, 900003).Set(3.0); t.Commit(); }
+        var stale = Apply(first, false);
+        Assert.Equal(0, stale.GetProperty("written").GetInt32());
+        Assert.Equal(2, stale.GetProperty("reasons").GetProperty("STALE_COMPARISON").GetInt32());
+        Assert.Equal("EI 30", fire.AsString());
+
+        // Compared again, D1 is a conflict now and only W1 is a clean change.
+        var written = Apply(Selection(ModelInputApi.CompareJson(doc, returned, mapping)), false);
+        Assert.Equal(1, written.GetProperty("written").GetInt32());
+        Assert.Equal("EI 60", fire.AsString());
     }
 }
