@@ -184,15 +184,17 @@ public class RevitSideTests
 
         var uiapp = new UIApplication(new Application(LanguageType.Polish));
         uiapp.OpenAndActivateDocument(ModelFile(",\"readOnly\":true", Element(10, "OST_Walls", "EI30")));
-        string message = null;
-        Assert.Equal(Result.Failed, Command(buttons[0]).Execute(new ExternalCommandData(uiapp), ref message, new ElementSet()));
-        Assert.Equal("Otwórz projekt architekta. Aktualizacja wymaga możliwości edycji.", message);
-
-        // Compare goes on to the file dialog; closing it, as a user would, cancels the command.
+        // Any window the command opens is closed, as a user would, and counted.
         var dialogs = 0;
         using var timer = new WinForms.Timer { Interval = 300 };
         timer.Tick += (_, _) => { foreach (var open in WinForms.Application.OpenForms.Cast<WinForms.Form>().ToList()) { dialogs++; open.Close(); } };
         timer.Start();
+        string message = null;
+        Assert.Equal(Result.Failed, Command(buttons[0]).Execute(new ExternalCommandData(uiapp), ref message, new ElementSet()));
+        Assert.Equal("Otwórz projekt architekta. Aktualizacja wymaga możliwości edycji.", message);
+        Assert.Equal(0, dialogs);
+
+        // Compare goes on to the file dialog; closing it cancels the command.
         message = null;
         Assert.Equal(Result.Cancelled, Command(buttons[1]).Execute(new ExternalCommandData(uiapp), ref message, new ElementSet()));
         Assert.Equal(1, dialogs);
