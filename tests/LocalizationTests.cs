@@ -6,11 +6,7 @@ using CybeNex.IfcRequirements;
 
 namespace ModelInput.Tests;
 
-// L.Configure changes process-wide state that other test classes read, so these tests run alone.
-[CollectionDefinition(nameof(LocalizationTests), DisableParallelization = true)]
-public class LocalizationCollection { }
-
-[Collection(nameof(LocalizationTests))]
+// L.Configure changes process-wide state; the assembly runs its tests one at a time (RevitSideTests.cs).
 public class LocalizationTests
 {
     const string Summary = "{0} zapisano; {1} pominięto; {2} zablokowano. Projekt nie został zapisany na dysku.";

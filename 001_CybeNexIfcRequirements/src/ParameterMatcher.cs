@@ -40,6 +40,6 @@ internal static class ParameterMatcher
     public static bool LevelMatches(Element element, Parameter parameter, ModelConnection connection, Change change)
     {
         var found = connection.Document.GetElement(element.Id);
-        return found != null && found is not ElementType && parameter.Element?.Id == found.Id && ImportCommand.FindParameter(found, parameter.Id.Value) == parameter;
+        return found != null && found is not ElementType && parameter.Element?.Id == found.Id;
     }
 }

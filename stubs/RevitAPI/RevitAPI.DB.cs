@@ -15,7 +15,7 @@ namespace Autodesk.Revit.Attributes
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public enum LanguageType { English_USA, German, Polish, French }
+    public enum LanguageType { English_USA, German, Polish }
 
     public class ControlledApplication
     {
@@ -125,7 +125,6 @@ namespace Autodesk.Revit.DB
         public bool Set(string text) => Store(StorageType.String, text);
         public bool Set(int number) => Store(StorageType.Integer, number);
         public bool Set(double number) => Store(StorageType.Double, number);
-        public bool Set(ElementId id) => Store(StorageType.ElementId, id);
 
         bool Store(StorageType storage, object next)
         {

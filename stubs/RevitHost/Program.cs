@@ -67,6 +67,7 @@ static class Program
             if (changed.Count == 0) Console.WriteLine("  (none)");
             var selection = uidoc.Selection.GetElementIds();
             Console.WriteLine("Selection: " + (selection.Count == 0 ? "(none)" : string.Join(", ", selection)));
+            Console.WriteLine("Shown: " + (uidoc.Shown.Count == 0 ? "(none)" : string.Join(", ", uidoc.Shown)));
             Console.WriteLine("Active view: " + uidoc.ActiveView?.Name);
             if (uidoc.ActiveView is View3D view && view.IsSectionBoxActive && view.GetSectionBox() is BoundingBoxXYZ box)
                 Console.WriteLine("Section box: " + box.Min + " - " + box.Max);
