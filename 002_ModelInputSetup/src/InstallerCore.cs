@@ -103,7 +103,7 @@ public sealed class InstallerCore{
  var payload=Guard(Path.Combine(productRoot,"packages",year+"-"+package.version+"-"+dllSha.Substring(0,12)));
  var source=Path.Combine(packageRoot,"revit",year.ToString());
  if(Directory.Exists(payload)){foreach(var f in package.files)if(Hash(Path.Combine(payload,f.name))!=f.sha256)throw new InvalidDataException("Existing immutable payload differs.");}
- else{Directory.CreateDirectory(payload);foreach(var f in package.files)File.Copy(Path.Combine(source,f.name),Path.Combine(payload,f.name));}
+ else{Directory.CreateDirectory(payload);try{foreach(var f in package.files)File.Copy(Path.Combine(source,f.name),Path.Combine(payload,f.name));}catch{Directory.Delete(payload,true);throw;}}
  var id=Guid.NewGuid().ToString("N");Directory.CreateDirectory(history);Directory.CreateDirectory(Path.GetDirectoryName(manifestPath));
  foreach(XmlNode a in template.SelectNodes("/RevitAddIns/AddIn/Assembly"))a.InnerText=Path.Combine(payload,"CybeNex.IfcRequirements.dll");
  var pendingManifest=Guard(manifestPath+"."+id+".pending");template.Save(pendingManifest);
@@ -148,14 +148,14 @@ public sealed class InstallerCore{
  // built.
  foreach(var item in plan)if(File.Exists(Guard(item.Key))){if(Hash(item.Key)!=item.Value)throw new InvalidDataException("Owned file changed during removal: "+Path.GetFileName(item.Key));File.Delete(item.Key);}
  retirements.VerifyProtected();}
- catch{
+ catch(Exception error){string preserved=null;
  foreach(var item in plan.Where(f=>backups.ContainsKey(f.Key))){
- // Does not overwrite a file that was changed after the backup. It throws instead, and the backup
- // folder stays.
- if(File.Exists(Guard(item.Key))){if(Hash(item.Key)!=item.Value)throw new IOException("Changed owned file was preserved; recovery backup remains: "+item.Key);}
+ // Does not overwrite a file that was changed after the backup. It is named in the error thrown
+ // after the rollback, and the backup folder stays.
+ if(File.Exists(Guard(item.Key))){if(Hash(item.Key)!=item.Value)preserved=item.Key;}
  else{Directory.CreateDirectory(Path.GetDirectoryName(item.Key));File.Copy(backups[item.Key],item.Key);}
  }
- retirements.Rollback();throw;}
+ retirements.Rollback();if(preserved!=null)throw new IOException("Changed owned file was preserved; recovery backup remains: "+preserved+". "+error.Message,error);throw;}
  List<string> warnings=new List<string>();
  // Deepest directories are removed first, so a parent can become empty. Only directories inside
  // productRoot are touched.
