@@ -19,7 +19,7 @@ sealed class StepParser {
         else if (cursor + 1 < text.Length && text[cursor] == '/' && text[cursor + 1] == '*') { int end = text.IndexOf("*/", cursor + 2, StringComparison.Ordinal); if (end < 0) throw new InvalidDataException("Niedomknięty komentarz STEP."); cursor = end + 2; }
         else break; } }
     public List<string> Statements() {
-        var result = new List<string>(); var cur = new System.Text.StringBuilder(); bool quote = false;
+        var result = new List<string>(); var cur = new StringBuilder(); bool quote = false;
         while (cursor < text.Length) {
             // Whitespace and comments are skipped only outside strings, so text inside quotes is
             // kept as written and statements compare as compact tokens such as "DATA;".
@@ -41,7 +41,7 @@ sealed class StepParser {
         if (cursor >= text.Length) throw new InvalidDataException("Niekompletna wartość STEP.");
         // Quoted values are unescaped for doubled quotes here and then passed to Decode for the
         // backslash directives.
-        if (text[cursor] == '\'') { cursor++; var raw = new System.Text.StringBuilder(); bool ok = false; while (cursor < text.Length) { char ch = text[cursor++]; if (ch == '\'') { if (cursor < text.Length && text[cursor] == '\'') { cursor++; raw.Append('\''); } else { ok = true; break; } } else raw.Append(ch); } if (!ok) throw new InvalidDataException("Niedomknięty tekst STEP."); return new StepValue { Text = Decode(raw.ToString()) }; }
+        if (text[cursor] == '\'') { cursor++; var raw = new StringBuilder(); bool ok = false; while (cursor < text.Length) { char ch = text[cursor++]; if (ch == '\'') { if (cursor < text.Length && text[cursor] == '\'') { cursor++; raw.Append('\''); } else { ok = true; break; } } else raw.Append(ch); } if (!ok) throw new InvalidDataException("Niedomknięty tekst STEP."); return new StepValue { Text = Decode(raw.ToString()) }; }
         if (text[cursor] == '(') { cursor++; return new StepValue { Values = List(depth + 1) }; }
         int st = cursor; while (cursor < text.Length && !char.IsWhiteSpace(text[cursor]) && "(),;".IndexOf(text[cursor]) < 0) cursor++;
         if (cursor == st) throw new InvalidDataException("Nieprawidłowy token STEP.");
@@ -60,20 +60,20 @@ sealed class StepParser {
     /// </summary>
     public void End() { Space(); if (cursor < text.Length && text[cursor] == ';') cursor++; Space(); if (cursor != text.Length) throw new InvalidDataException("Dodatkowe tokeny STEP."); }
     static string Decode(string raw) {
-        var result = new System.Text.StringBuilder(); int codePage = 1;
+        var result = new StringBuilder(); int codePage = 1;
         for (int i = 0; i < raw.Length; i++) {
             if (raw[i] != '\\') { result.Append(raw[i]); continue; }
             if (i + 1 < raw.Length && raw[i + 1] == '\\') { result.Append('\\'); i++; }
             else if (i + 3 < raw.Length && raw[i + 1] == 'P' && raw[i + 3] == '\\' && raw[i + 2] >= 'A' && raw[i + 2] <= 'I') { codePage = raw[i + 2] - 'A' + 1; i += 3; }
             else if (i + 3 < raw.Length && raw.Substring(i, 3) == "\\S\\") { result.Append(Encoding.GetEncoding(28590 + codePage).GetString(new[] { checked((byte)(raw[i + 3] + 128)) })); i += 3; }
-            else if (i + 4 < raw.Length && raw.Substring(i, 3) == "\\X\\") { result.Append(Encoding.GetEncoding(28590 + codePage).GetString(new[] { byte.Parse(raw.Substring(i + 3, 2), System.Globalization.NumberStyles.HexNumber) })); i += 4; }
+            else if (i + 4 < raw.Length && raw.Substring(i, 3) == "\\X\\") { result.Append(Encoding.GetEncoding(28590 + codePage).GetString(new[] { byte.Parse(raw.Substring(i + 3, 2), NumberStyles.HexNumber) })); i += 4; }
             else if (i + 3 < raw.Length && (raw.Substring(i, 4) == "\\X2\\" || raw.Substring(i, 4) == "\\X4\\")) {
                 // \X2\ groups are 4 hex digits per UTF-16 unit and \X4\ groups 8 per code point;
                 // the run must end at \X0\ and its length must divide evenly, e.g. "\X2\00E9\X0\"
                 // gives one char.
                 int step = raw[i + 2] == '2' ? 4 : 8; int end = raw.IndexOf("\\X0\\", i + 4, StringComparison.Ordinal);
                 if (end < 0 || (end - i - 4) % step != 0) throw new InvalidDataException("Nieprawidłowe Unicode STEP.");
-                for (int p = i + 4; p < end; p += step) { int cp = int.Parse(raw.Substring(p, step), System.Globalization.NumberStyles.HexNumber); result.Append(step == 4 ? ((char)cp).ToString() : char.ConvertFromUtf32(cp)); }
+                for (int p = i + 4; p < end; p += step) { int cp = int.Parse(raw.Substring(p, step), NumberStyles.HexNumber); result.Append(step == 4 ? ((char)cp).ToString() : char.ConvertFromUtf32(cp)); }
                 // Leaves i on the final backslash of \X0\ so the loop increment moves past the
                 // terminator.
                 i = end + 3;

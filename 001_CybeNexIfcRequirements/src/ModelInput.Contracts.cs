@@ -44,16 +44,16 @@ namespace CybeNex.IfcRequirements
             return new PacketJsonSerializer { MaxJsonLength = 100 * 1024 * 1024, RecursionLimit = 32 }.Serialize(value);
         }
 
-        internal static System.Collections.Generic.IDictionary<string, object> Object(object value, params string[] keys)
+        internal static IDictionary<string, object> Object(object value, params string[] keys)
         {
-            System.Collections.Generic.IDictionary<string, object> result = value as System.Collections.Generic.IDictionary<string, object>;
+            IDictionary<string, object> result = value as IDictionary<string, object>;
             if (result == null) throw new InvalidDataException("Expected JSON object.");
             // Unknown names are rejected; the message names the first one found.
             if (result.Keys.Any(key => !keys.Contains(key))) throw new InvalidDataException("Unknown JSON property: " + result.Keys.First(key => !keys.Contains(key)));
             return result;
         }
 
-        internal static object Required(System.Collections.Generic.IDictionary<string, object> obj, string key)
+        internal static object Required(IDictionary<string, object> obj, string key)
         {
             object value;
             // An explicit null counts as missing.
@@ -76,10 +76,10 @@ namespace CybeNex.IfcRequirements
             return (long)value;
         }
 
-        internal static System.Collections.Generic.IList<object> Array(object value)
+        internal static IList<object> Array(object value)
         {
-            System.Collections.Generic.IList<object> result = value as System.Collections.Generic.IList<object>;
-            if (!(value is System.Collections.Generic.IList<object>)) throw new InvalidDataException("Expected JSON array.");
+            IList<object> result = value as IList<object>;
+            if (result == null) throw new InvalidDataException("Expected JSON array.");
             return result;
         }
 
@@ -230,14 +230,14 @@ namespace CybeNex.IfcRequirements
     {
         public static MappingFile Parse(string json)
         {
-            System.Collections.Generic.IDictionary<string, object> document = ContractJson.Object(ContractJson.Read(json), "schemaVersion", "originalPath", "fields");
+            IDictionary<string, object> document = ContractJson.Object(ContractJson.Read(json), "schemaVersion", "originalPath", "fields");
             // The version must be exactly the integer 1; 1.0 fails.
             if (ContractJson.Integer(ContractJson.Required(document, "schemaVersion")) != 1L) throw new InvalidDataException("Unsupported mapping schemaVersion.");
             MappingFile file = new MappingFile { originalPath = ContractJson.Text(ContractJson.Required(document, "originalPath")) };
             HashSet<string> keys = new HashSet<string>(StringComparer.Ordinal);
             foreach (object item in ContractJson.Array(ContractJson.Required(document, "fields")))
             {
-                System.Collections.Generic.IDictionary<string, object> value = ContractJson.Object(item, "pset", "property", "parameterId", "parameterName", "dataType", "unitKey");
+                IDictionary<string, object> value = ContractJson.Object(item, "pset", "property", "parameterId", "parameterName", "dataType", "unitKey");
                 MappingField field = new MappingField { pset = ContractJson.Text(ContractJson.Required(value, "pset")), property = ContractJson.Text(ContractJson.Required(value, "property")), dataType = ContractJson.Text(ContractJson.Required(value, "dataType")) };
                 object optional;
                 // For optional members an explicit null is the same as absent.

@@ -42,7 +42,7 @@ namespace CybeNex.IfcRequirements
                 // Comparison only reads, so a read-only project is accepted here.
                 RequireDocument(doc, false);
                 string sourceHash;
-                var warnings = new List<string>();
+                List<string> warnings;
                 List<ImportRow> rows = Prepare(doc, sourcePath, mappingJson, true, out sourceHash, out warnings);
                 return ContractJson.Write(new CompareResultJson
                 {
