@@ -356,7 +356,7 @@ namespace CybeNex.IfcRequirements
     public sealed class CompareResultJson
     {
         public int schemaVersion { get; set; } = 1;
-        public string apiVersion { get; set; } = "1.0";
+        public string apiVersion { get; set; } = ModelInputApi.ApiVersion;
         public bool ok { get; set; }
         public string sourceSha256 { get; set; }
         public List<CompareRowJson> rows { get; set; } = new List<CompareRowJson>();
@@ -380,7 +380,7 @@ namespace CybeNex.IfcRequirements
     public sealed class ApplyResultJson
     {
         public int schemaVersion { get; set; } = 1;
-        public string apiVersion { get; set; } = "1.0";
+        public string apiVersion { get; set; } = ModelInputApi.ApiVersion;
         public bool ok { get; set; }
         public bool dryRun { get; set; }
         public int written { get; set; }

@@ -26,7 +26,7 @@ namespace CybeNex.IfcRequirements
             FormBorderStyle = FormBorderStyle.None;
             // Matches ResizeBorder so child controls stay out of the edge band that WndProc
             // reports as resize hits.
-            Padding = new Padding(6);
+            Padding = new Padding(ResizeBorder);
             DoubleBuffered = true;
             SetStyle(ControlStyles.ResizeRedraw, true);
         }

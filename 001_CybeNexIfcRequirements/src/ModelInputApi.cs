@@ -116,7 +116,7 @@ namespace CybeNex.IfcRequirements
                 // outdated comparison can't happen.
                 if (result.rows.Any(row => row.reasonCode == ModelInputReasonCode.STALE_COMPARISON.ToString()))
                 {
-                    foreach (ApplyRowJson row in result.rows.Where(row => row.reasonCode == "WRITTEN" || row.reasonCode == "DRY_RUN"))
+                    foreach (ApplyRowJson row in result.rows.Where(row => row.reasonCode == ModelInputReasonCode.WRITTEN.ToString() || row.reasonCode == ModelInputReasonCode.DRY_RUN.ToString()))
                     { row.reasonCode = ModelInputReasonCode.STALE_COMPARISON.ToString(); result.blocked++; }
                     toApply.Clear();
                 }
@@ -128,7 +128,7 @@ namespace CybeNex.IfcRequirements
             {
                 // After an exception, no selected row is reported as written or dry-run. Those
                 // rows become TRANSACTION_FAILED and both write counts are reset to zero.
-                foreach (ApplyRowJson row in result.rows.Where(row => row.reasonCode == "WRITTEN" || row.reasonCode == "DRY_RUN"))
+                foreach (ApplyRowJson row in result.rows.Where(row => row.reasonCode == ModelInputReasonCode.WRITTEN.ToString() || row.reasonCode == ModelInputReasonCode.DRY_RUN.ToString()))
                 { row.reasonCode = ModelInputReasonCode.TRANSACTION_FAILED.ToString(); result.blocked++; }
                 result.written = 0; result.wouldWrite = 0;
                 result.ok = false; result.errorCode = ErrorCode(ex); result.error = ex.Message;

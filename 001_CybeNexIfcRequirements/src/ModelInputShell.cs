@@ -62,7 +62,7 @@ internal sealed class ModelInputShell {
         // 178 and 230.
         for(int i=0;i<steps.Length;i++){bool selected=i==(mapping?1:2);side.Controls.Add(new Label{Text=steps[i],Location=new Point(14,126+52*i),Size=new Size(156,43),Padding=new Padding(10,0,0,0),TextAlign=ContentAlignment.MiddleLeft,Font=selected?bold:caption,ForeColor=selected?Color.White:Color.FromArgb(203,213,227),BackColor=selected?Color.FromArgb(49,49,49):side.BackColor});}
         side.Controls.Add(new Label{Text=count+" "+(mapping?L.T("pól IFC"):L.T("propozycji"))+"\n"+(compareOnly?L.T("Porównanie bez zapisu"):L.T("Kontrolowany zapis")),Location=new Point(18,310),Size=new Size(148,55),Font=caption,ForeColor=Color.FromArgb(154,169,188)});
-        side.Controls.Add(new Label{Text="ModelInput 1.0 · IFC / BCF 3.0\nRevit 2027",Dock=DockStyle.Bottom,Height=46,Font=caption,ForeColor=Color.FromArgb(154,169,188)});
+        side.Controls.Add(new Label{Text="ModelInput 1.0 · IFC / BCF 3.0\n"+RevitLabel,Dock=DockStyle.Bottom,Height=46,Font=caption,ForeColor=Color.FromArgb(154,169,188)});
         // side is added last, so it takes the left 184 px before main fills the rest.
         form.Controls.Add(main); form.Controls.Add(side);
         // The fonts and tooltip are not owned by any control, so they are released here.
