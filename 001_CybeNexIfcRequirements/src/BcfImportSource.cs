@@ -57,7 +57,7 @@ public sealed class BcfImportSource {
         var packet = IfcPropertyReader.Compare(ifcs, File.ReadAllBytes(originalPath), out var compareWarnings); warnings.AddRange(compareWarnings);
         return new BcfImportSource { Packet = packet, Warnings = warnings };
     }
-    // SECURITY: BCF is an attacker-controlled archive. Reject DTDs/doctypes outright so billion-laughs and XXE-style expansions cannot inflate memory or resolve external resources.
+    // BCF is an attacker-controlled archive. DTDs/doctypes are rejected outright so billion-laughs and XXE-style expansions cannot inflate memory or resolve external resources.
     private static XDocument Xml(byte[] bytes) { var settings=new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=4_194_304}; using(var m=new MemoryStream(bytes)) using(var reader=XmlReader.Create(m,settings)) return XDocument.Load(reader); }
     private static byte[] Read(Dictionary<string, ZipArchiveEntry> entries, string name) { if (!entries.TryGetValue(name, out var e)) throw new InvalidDataException(L.T("Brak pliku BCF: ") + name); return Read(e); }
     /// <summary>

@@ -21,13 +21,13 @@ internal sealed class IfcPropertyReader
         // Strict decoding throws on invalid UTF-8 instead of substituting characters.
         var statements=new StepParser(new UTF8Encoding(false,true).GetString(bytes).TrimStart('\uFEFF')).Statements();
         if(statements.Count<6||statements[0]!="ISO-10303-21;"||statements.Last()!="END-ISO-10303-21;")throw new InvalidDataException(L.T("Wymagany IFC STEP."));
-        var InData=false;var dataSections=0;
+        var inData=false;var dataSections=0;
         foreach(var s in statements){
             // Exactly one schema name must be listed.
             if(s.StartsWith("FILE_SCHEMA(",StringComparison.OrdinalIgnoreCase)){var p=new StepParser(s);var formatted=p.Value(0);p.End();if(formatted.Values?.Count!=1||formatted.Values[0].Values?.Count!=1)throw new InvalidDataException(L.T("Niejednoznaczny schemat IFC."));Schema=formatted.Values[0].Values[0].Text?.ToUpperInvariant();}
-            if(s=="DATA;"){InData=true;dataSections++;continue;}
-            if(s=="ENDSEC;"){InData=false;continue;}
-            if(!InData)continue;
+            if(s=="DATA;"){inData=true;dataSections++;continue;}
+            if(s=="ENDSEC;"){inData=false;continue;}
+            if(!inData)continue;
             // Ids must be positive, with no leading zero.
             var m=Regex.Match(s,@"^#([1-9][0-9]*)=");if(!m.Success)throw new InvalidDataException(L.T("Nieobsługiwany rekord STEP."));var id=int.Parse(m.Groups[1].Value,CultureInfo.InvariantCulture);
             var sp=new StepParser(s[m.Length..]);var v=sp.Value(0);sp.End();if(v.Values==null||v.Token==null||entities.ContainsKey(id))throw new InvalidDataException(L.T("Powielony lub nieprawidłowy rekord STEP."));

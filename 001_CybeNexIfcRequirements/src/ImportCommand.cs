@@ -178,7 +178,7 @@ public sealed class ImportCommand : IExternalCommand
         return error;
     }
 
-    static bool docReadOnly(Element element) => element.Document.IsReadOnly || element.Document.IsFamilyDocument;
+    static bool DocumentReadOnly(Element element) => element.Document.IsReadOnly || element.Document.IsFamilyDocument;
 
     public static bool CanEdit(Document doc, Element element) =>
         element != null && doc != null && !doc.IsFamilyDocument && !doc.IsReadOnly &&
@@ -212,9 +212,9 @@ public sealed class ImportCommand : IExternalCommand
         if (target == null) return fallback;
         // The result looks like "name · id · level · mark", with the level and mark parts omitted
         // when empty.
-        var number = target.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
+        var mark = target.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
         var level = target.LevelId == ElementId.InvalidElementId ? null : target.Document.GetElement(target.LevelId)?.Name;
-        return fallback + " · " + target.Id.Value + (string.IsNullOrEmpty(level) ? "" : " · " + level) + (string.IsNullOrEmpty(number) ? "" : " · " + number);
+        return fallback + " · " + target.Id.Value + (string.IsNullOrEmpty(level) ? "" : " · " + level) + (string.IsNullOrEmpty(mark) ? "" : " · " + mark);
     }
 
     public static Dictionary<string, List<Element>> BuildIndex(Document doc)
@@ -276,7 +276,7 @@ public sealed class ImportCommand : IExternalCommand
             if (target == null) { row.Status = "Brak jednoznacznego GUID"; row.Code = ModelInputReasonCode.ELEMENT_NOT_FOUND; }
             else if (!SupportedCategory(target, change.ifcClass)) { row.Status = "Nieobsługiwana lub inna kategoria"; row.Code = ModelInputReasonCode.CATEGORY_MISMATCH; row.Parameter = null; }
             else if (parameter == null) { row.Status = "Niezgodny typ lub brak parametru instancji"; row.Code = ModelInputReasonCode.MISSING_PARAMETER; }
-            else if (!compareOnly && (parameter.IsReadOnly || docReadOnly(target))) { row.Status = "Parametr jest tylko do odczytu."; row.Code = ModelInputReasonCode.READ_ONLY; row.Parameter = null; }
+            else if (!compareOnly && (parameter.IsReadOnly || DocumentReadOnly(target))) { row.Status = "Parametr jest tylko do odczytu."; row.Code = ModelInputReasonCode.READ_ONLY; row.Parameter = null; }
             else if (!compareOnly && !CanEdit(target.Document, target)) { row.Status = "Element jest edytowany przez innego użytkownika."; row.Code = ModelInputReasonCode.OWNED_BY_OTHER_USER; row.Parameter = null; }
             else if (!ParameterValues.Compatible(parameter, change, false)) { row.Status = "Niezgodny typ lub brak parametru instancji"; row.Code = ModelInputReasonCode.TYPE_MISMATCH; row.Parameter = null; }
             else try

@@ -31,7 +31,7 @@ internal sealed class PreviewForm : ModelInputForm
         Text = compareOnly ? L.T("cybeNex ModelInput — porównaj wymagania") : L.T("cybeNex ModelInput — aktualizuj wymagania");
         Width = 1440; Height = 760;
         MinimumSize = new Size(1060, 580);
-        var app = new ModelInputShell(this, false, compareOnly, rows.Count);
+        var shell = new ModelInputShell(this, false, compareOnly, rows.Count);
         var grid = new DataGridView { Name = "ReviewGrid", Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
         ModelInputShell.Grid(grid); grid.DefaultCellStyle.WrapMode = DataGridViewTriState.False; grid.RowTemplate.MinimumHeight = 40; grid.RowTemplate.Height = 40; grid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None; grid.BackgroundColor = Color.White; grid.BorderStyle = BorderStyle.None; grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect; grid.MultiSelect = false; grid.AllowUserToResizeRows = false; grid.EnableHeadersVisualStyles = false;
         // The column is at least 86 px wide, or as wide as the header text plus 28 px if that is
@@ -132,8 +132,8 @@ internal sealed class PreviewForm : ModelInputForm
         // Every status in a group maps to the same colour, so the first row's status stands for
         // the whole group.
         foreach (var group in rows.GroupBy(r => StatusGroup(r.Status))) controls.Controls.Add(new Label { Text = L.T(group.Key) + ": " + group.Count(), BackColor = StatusColor(group.First().Status), AutoSize = true, Padding = new Padding(9, 7, 9, 7), Margin = new Padding(0, 0, 8, 0) });
-        var card = new ModelInputCard { Dock = DockStyle.Fill }; card.Controls.Add(grid); app.Content.Controls.Add(card);
-        app.Content.Controls.Add(details); app.Content.Controls.Add(controls); app.AddFooter(summary, confirm, cancel); updateCount();
+        var card = new ModelInputCard { Dock = DockStyle.Fill }; card.Controls.Add(grid); shell.Content.Controls.Add(card);
+        shell.Content.Controls.Add(details); shell.Content.Controls.Add(controls); shell.AddFooter(summary, confirm, cancel); updateCount();
     }
 
     // Use the same Revit identity as the action dialogs instead of concatenating
