@@ -212,7 +212,7 @@ public sealed class ImportCommand : IExternalCommand
         if (target == null) return fallback;
         // The result looks like "name · id · level · mark", with the level and mark parts omitted
         // when empty.
-        var mark = target.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
+        var mark = ParameterMatcher.ElementMark(target);
         var level = target.LevelId == ElementId.InvalidElementId ? null : target.Document.GetElement(target.LevelId)?.Name;
         return fallback + " · " + target.Id.Value + (string.IsNullOrEmpty(level) ? "" : " · " + level) + (string.IsNullOrEmpty(mark) ? "" : " · " + mark);
     }
